@@ -214,6 +214,21 @@ namespace DocumentConvert
     }
     #endregion
 
+    #region Matrix
+    /// <summary>
+    /// MuPDF's fz_matrix, handed by value to fz_run_page: the six floats in this order.
+    /// </summary>
+    struct Matrix
+    {
+        public float A;
+        public float B;
+        public float C;
+        public float D;
+        public float E;
+        public float F;
+    }
+    #endregion
+
     #region Dpi
     class Dpi
     {

@@ -181,4 +181,21 @@ namespace DocumentConvert
         {
         }
     }
+
+    /// <summary>
+    /// Ghostscript's gsapi_revision_t.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    struct GS_Revision
+    {
+        public IntPtr strProduct;
+        public IntPtr strCopyright;
+        public int intRevision;
+        public int intRevisionDate;
+    }
+
+    /// <summary>
+    /// Ghostscript's stdio callback: returns the number of bytes handled.
+    /// </summary>
+    delegate int StdioCallBack(IntPtr handle, IntPtr buffer, int length);
 }
