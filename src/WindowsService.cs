@@ -1,3 +1,4 @@
+using RendaDex.Media.Constant;
 using System;
 using System.ServiceProcess;
 using System.Threading;
@@ -45,7 +46,7 @@ namespace DocumentConvert
             }
             catch (Exception ex)
             {
-                RendaDex.Media.Constant.NTrace.LogAppError(App.AppName_DocumentConvert, ex);
+                NTrace.LogAppError(App.AppName_DocumentConvert, ex);
             }
             finally
             {
