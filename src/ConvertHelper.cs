@@ -65,10 +65,11 @@ namespace DocumentConvert
             catch (Exception ex)
             {
                 NTrace.LogAppError(App.AppName_DocumentConvert, ex);
-                string _error = Path.Combine(App.ErrorFolder, _name);
+                string _errorFolder = App.ErrorFolder;
+                string _error = Path.Combine(_errorFolder, _name);
                 FileHelper.DeleteFile(_error);
                 File.Move(pdfPath, _error);
-                _result = String.Format("{0}: moved to {1}", _name, Path.GetFileName(App.ErrorFolder));
+                _result = String.Format("{0}: moved to {1}", _name, Path.GetFileName(_errorFolder));
             }
             NTrace.LogAppMessage(App.AppName_DocumentConvert, "{0}", _result);
             return _result;

@@ -14,7 +14,7 @@ namespace RendaDex.Media.Constant
 
         public static void AddFileListeners(string appName)
         {
-            var _f = Path.Combine(Path.Combine(FileHelper.AssemblyFolder, "Logs"), appName);
+            var _f = Path.Combine(FileHelper.AssemblyFolder, "Logs", appName);
             FileHelper.CreateFolder(_f);
             _logFolder = _f;
         }
