@@ -295,7 +295,7 @@ namespace DocumentConvert
                 RegistryKey _currRegistr = Registry.CurrentUser;
                 RegistryKey _autoReg = _currRegistr.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"); //随windows自动启动的注册表
                 _autoReg.DeleteValue(key, false);
-                _currRegistr.Close();
+                _autoReg.Close();
             }
             catch
             {
