@@ -29,7 +29,7 @@ namespace DocumentConvert
         /// Waits two minutes before clearing old logs so startup is not slowed. Main starts it on a
         /// pool thread.
         /// </summary>
-        static Action _waitDeleteLoggrr = () =>
+        static Action _waitDeleteLogs = () =>
         {
             System.Threading.Thread.Sleep(120000);
             DeleteLogFolder();
@@ -49,7 +49,7 @@ namespace DocumentConvert
                     {
                         return;
                     }
-                    Task.Factory.StartNew(_waitDeleteLoggrr);
+                    Task.Factory.StartNew(_waitDeleteLogs);
                     NTrace.AddFileListeners(AppName_DocumentConvert);
                     if (args != null && args.Length > 0)
                     {
@@ -61,19 +61,19 @@ namespace DocumentConvert
 
                     // "-S" in any position and any case selects service mode. Any other arguments
                     // run the desktop form.
-                    int isnArg = 0;
+                    int serviceArg = 0;
                     if (args != null)
                     {
                         foreach (string arg in args)
                         {
                             if (arg.ToUpper() == "-S")
                             {
-                                isnArg = 1;
+                                serviceArg = 1;
                                 break;
                             }
                         }
                     }
-                    if (isnArg == 1)
+                    if (serviceArg == 1)
                     {
                         ServiceBase.Run(new ServiceBase[] { new WindowsService() });//NET_VERSION 4.0
                     }
@@ -292,8 +292,8 @@ namespace DocumentConvert
             // an error, and any other exception is swallowed.
             try
             {
-                RegistryKey _currRegistr = Registry.CurrentUser;
-                RegistryKey _autoReg = _currRegistr.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"); //随windows自动启动的注册表
+                RegistryKey _currentUser = Registry.CurrentUser;
+                RegistryKey _autoReg = _currentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"); //随windows自动启动的注册表
                 _autoReg.DeleteValue(key, false);
                 _autoReg.Close();
             }
