@@ -92,9 +92,8 @@ namespace DocumentConvert
             File.Copy(pdfPath, tempPdf);
             try
             {
-                var to = tempFolder;
                 // %04d makes Ghostscript number pages from 1 with four digits: 0001.png, 0002.png.
-                var outPath = Path.Combine(to, "%04d.png");
+                var outPath = Path.Combine(tempFolder, "%04d.png");
                 var proArgs = new List<string>() { "pdf2img",
                     "-dNOPAUSE",
                     "-dBATCH",
@@ -113,7 +112,7 @@ namespace DocumentConvert
                 {
                     throw new ExSys("转化png 文件失败");
                 }
-                var checkFile = Directory.GetFiles(to, "*.png", SearchOption.TopDirectoryOnly);
+                var checkFile = Directory.GetFiles(tempFolder, "*.png", SearchOption.TopDirectoryOnly);
                 if (checkFile.Length == 0)
                 {
                     throw new ExSys("转化png 文件失败");
@@ -148,7 +147,6 @@ namespace DocumentConvert
             File.Copy(pdfPath, tempPdf);
             try
             {
-                var to = tempFolder;
                 int count = ITextSharpHelper.GetTotalPages(tempPdf);
                 if (count == 0)
                 {
@@ -158,7 +156,7 @@ namespace DocumentConvert
                 count = count > 100 ? 100 : count;
                 for (var i = 1; i <= count; i++)
                 {
-                    string toFile = Path.Combine(to, string.Format("{0:0000}.png", i));
+                    string toFile = Path.Combine(tempFolder, string.Format("{0:0000}.png", i));
                     using (var img = MuPdfWrapper.ExtractPage(tempPdf, i))
                     {
                         img.Save(toFile, ImageFormat.Png);
