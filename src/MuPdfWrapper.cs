@@ -41,8 +41,7 @@ namespace DocumentConvert
         unsafe private static Bitmap RenderPage(IntPtr context, IntPtr document, IntPtr page, float zoomFactor)
         {
             var mediaBox = NativeMethods.BoundPage(document, page);
-            Matrix ctm;
-            ctm = new Matrix();
+            Matrix ctm = new Matrix();
             IntPtr pix = IntPtr.Zero, dev = IntPtr.Zero;
 
             var xZoom = zoomFactor;
